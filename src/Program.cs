@@ -30,6 +30,8 @@ internal static class Program {
     string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "KampungAutoTextStudio");
     Directory.CreateDirectory(data);
     string log = Path.Combine(data, "launch.log");
+    // The two output handlers run on pool threads; appends and the read below take turns on this lock.
+    var logLock = new object();
     Environment.CurrentDirectory = app;
     string node = Path.Combine(app, "node", "node.exe");
     string server = Path.Combine(app, "app", "apps", "server", "dist", "desktop.mjs");
@@ -38,6 +40,7 @@ internal static class Program {
       return;
     }
 
+    Process child = null;
     // If the port already answers, no second server is started and the browser opens directly.
     if (!Listening()) {
       var psi = new ProcessStartInfo {
@@ -55,16 +58,16 @@ internal static class Program {
       psi.EnvironmentVariables["TEMP"] = data;
       psi.EnvironmentVariables["TMP"] = data;
       try {
-        var child = Process.Start(psi);
+        child = Process.Start(psi);
         if (child == null) {
           MessageBox.Show("Aplikasi belum bisa dijalankan.", "Kampung Auto Text Studio");
           return;
         }
         child.OutputDataReceived += (sender, args) => {
-          if (!String.IsNullOrEmpty(args.Data)) File.AppendAllText(log, args.Data + Environment.NewLine);
+          if (!String.IsNullOrEmpty(args.Data)) lock (logLock) File.AppendAllText(log, args.Data + Environment.NewLine);
         };
         child.ErrorDataReceived += (sender, args) => {
-          if (!String.IsNullOrEmpty(args.Data)) File.AppendAllText(log, args.Data + Environment.NewLine);
+          if (!String.IsNullOrEmpty(args.Data)) lock (logLock) File.AppendAllText(log, args.Data + Environment.NewLine);
         };
         // Reading both streams asynchronously keeps the child from blocking once a redirected pipe
         // buffer fills.
@@ -80,7 +83,8 @@ internal static class Program {
     // 80 tries of a 250 ms sleep give the 20-second budget, plus up to 400 ms per probe.
     for (int i = 0; i < 80 && !Listening(); i++) Thread.Sleep(250);
     if (!Listening()) {
-      string details = File.Exists(log) ? File.ReadAllText(log) : "";
+      string details;
+      lock (logLock) details = File.Exists(log) ? File.ReadAllText(log) : "";
       // Only the last 800 characters of the log are shown so the message box stays readable.
       if (details.Length > 800) details = details.Substring(details.Length - 800);
       MessageBox.Show("Aplikasi belum bisa dibuka.\n\n" + details, "Kampung Auto Text Studio");
@@ -88,5 +92,7 @@ internal static class Program {
     }
 
     Process.Start(new ProcessStartInfo("http://127.0.0.1:8787/") { UseShellExecute = true });
+    // The launcher reads the server's pipes until the server exits, so its later writes still reach launch.log.
+    if (child != null) child.WaitForExit();
   }
 }
